@@ -49,10 +49,6 @@ namespace JetDrive.Helper {
                                 if (drivesChanged != null) {
                                     dis = di2;
                                     drivesChanged();
-                                    // The loop ends after the first reported change while running
-                                    // stays true. Watching resumes only after stopWatcher and then
-                                    // startWatcher.
-                                    break;
                                 }
                             } else {
 

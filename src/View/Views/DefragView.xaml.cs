@@ -92,7 +92,7 @@ namespace JetDrive.View.Views
                 {
                     Dispatcher.Invoke(new Action(() =>
                     {
-                        lblStatus.Content = L.g("canceling");
+                        lblStatus.Content = Localizer.Translate("canceling");
                     }));
                     Dispatcher.Invoke(new Action(() =>
                     {
@@ -103,42 +103,42 @@ namespace JetDrive.View.Views
                 {
                     case DefragCoreInterface.DefragActionCode.AnalyzeStart:
                         if (!stopdefragging)
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("analyze"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("analyze"); }));
                         break;
                     case DefragCoreInterface.DefragActionCode.DriveAnalyzeStart:
                         if (!stopdefragging)
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("anahdd"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("anahdd"); }));
                         break;
                     case DefragCoreInterface.DefragActionCode.DriveAnalyzeEnd:
                         if (!stopdefragging)
                         {
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("anahdddone"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("anahdddone"); }));
                             // Blocks the callback thread, and actionlock is held meanwhile, so the
                             // "done" text stays readable for two seconds before the next stage
                             // text.
                             Thread.Sleep(2000);
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("fragcalc"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("fragcalc"); }));
                         }
                         break;
                     case DefragCoreInterface.DefragActionCode.DefragStart:
                         if (!stopdefragging)
                         {
                             initGrid();
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("def"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("def"); }));
                             Dispatcher.Invoke(new Action(() => { repaintFreeClustersAndFiles(); }));
                         }
                         break;
                     case DefragCoreInterface.DefragActionCode.DefragPause:
                         if (!stopdefragging)
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("defpause"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("defpause"); }));
                         break;
                     case DefragCoreInterface.DefragActionCode.DefragResume:
                         if (!stopdefragging)
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("defresumed"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("defresumed"); }));
                         break;
                     case DefragCoreInterface.DefragActionCode.DefragStep:
                         if (!stopdefragging)
-                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = L.g("defstarted"); }));
+                            Dispatcher.Invoke(new Action(() => { lblStatus.Content = Localizer.Translate("defstarted"); }));
                         break;
                     // End and Stop are handled even while cancelling, because this is the only
                     // place defragFinished is reached for a drive run.
@@ -147,9 +147,9 @@ namespace JetDrive.View.Views
                         repaintFreeClusters();
                         Dispatcher.Invoke(new Action(() => { clearfragmented(); }));                        
                         // Leaves the final map on screen for five seconds before defragFinished
-                        // clears the cells and labels.
+                        // clears the cells and labels on the UI thread.
                         System.Threading.Thread.Sleep(5000);
-                        defragFinished();
+                        Dispatcher.Invoke(new Action(() => { defragFinished(); }));
                         break;
                 }
             }
@@ -364,7 +364,7 @@ namespace JetDrive.View.Views
                 {
                     // The hh format shows only the hours part of the span, so a runtime of 25
                     // hours shows as 01:00:00.
-                    lblTime.Content = L.g("runtime") + ": " + new TimeSpan(0, 0, timecount).ToString("hh':'mm':'ss");
+                    lblTime.Content = Localizer.Translate("runtime") + ": " + new TimeSpan(0, 0, timecount).ToString("hh':'mm':'ss");
                 }));
                 Monitor.Exit(runtimerdisplaylock);
             }
@@ -826,7 +826,7 @@ namespace JetDrive.View.Views
         {
             lock (workingOnFileLock)
             {
-                if (message.Contains(currentDrive.di.RootDirectory.FullName))
+                if (message.Contains(currentDrive.Drive.RootDirectory.FullName))
                 {
                     Dispatcher.Invoke(new Action(() =>
                     {                        
@@ -1064,7 +1064,7 @@ namespace JetDrive.View.Views
                     List<AbHive> hives = new List<AbHive>();
                     Dispatcher.Invoke(new Action(() =>
                     {
-                        lblStatus.Content = L.g("anareg");
+                        lblStatus.Content = Localizer.Translate("anareg");
                     }));
                     hives = AbHiveManager.GetAllAnalyzableHives();
 
@@ -1091,14 +1091,14 @@ namespace JetDrive.View.Views
 
                         Dispatcher.Invoke(new Action(() =>
                         {
-                            lblTime.Content = L.g("done") + ": " + percent + "%";
+                            lblTime.Content = Localizer.Translate("done") + ": " + percent + "%";
                         }));
 
                         if (!hives[i].analyzed)
                         {
                             Dispatcher.Invoke(new Action(() =>
                             {
-                                lblStatus.Content = L.g("anahive");
+                                lblStatus.Content = Localizer.Translate("anahive");
                             }));
                         }
                         if (stopdefragging)
@@ -1110,7 +1110,7 @@ namespace JetDrive.View.Views
                         {
                             Dispatcher.Invoke(new Action(() =>
                             {
-                                lblStatus.Content = L.g("defhive");
+                                lblStatus.Content = Localizer.Translate("defhive");
                             }));
                         }
                     }

@@ -11,7 +11,7 @@ using System.Windows.Media.Animation;
 using System.Collections.Generic;
 using System.Management;
 using JetDrive.Model;
-using CytaLin;
+using AbLog;
 using JetDriveDefrag.DefragCore;
 using Microsoft.Win32;
 using System.IO;

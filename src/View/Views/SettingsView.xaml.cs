@@ -4,13 +4,13 @@ using JetDrive.Model;
 using JetDrive.View.Controls.CheckedListBox;
 using JetDrive.Defragmentation;
 using JetDriveDefrag.DefragCore;
-using CytaLin;
 using System;
+using System.ComponentModel;
+using System.IO;
 using System.Management;
 using System.Windows;
 using System.Windows.Controls;
 using AlbeLix.Helper;
-using JetDrive.Helper.DriveScheduler;
 
 namespace JetDrive.View.Views
 {
@@ -40,6 +40,19 @@ namespace JetDrive.View.Views
             shutdown.IsChecked = Settings.Instance.shutdownafterfinished;
             versionInfo.Content = "Version " + App.GetAppInformation().Version;
 
+            // One item for each fixed drive, ticked when it is among the drives to defragment
+            // automatically.
+            listBox_select.ItemsList.Clear();
+            foreach (DriveInfo drive in DriveInfo.GetDrives())
+            {
+                if (drive.DriveType == DriveType.Fixed)
+                {
+                    CheckedListItem<Item> item = new CheckedListItem<Item>(new Item() { Name = drive.Name }, Settings.Instance.autodefrag.Contains(drive.Name));
+                    item.PropertyChanged += autodefragItem_PropertyChanged;
+                    listBox_select.ItemsList.Add(item);
+                }
+            }
+
             // 0 means off, 1 daily, 2 weekly. Any other value leaves all three radio buttons
             // unchecked.
             if (Settings.Instance.autodefragType == 0)
@@ -59,6 +72,22 @@ namespace JetDrive.View.Views
                 schedule_weekly.IsChecked = true;
                 schedule_off.IsChecked = false;
                 schedule_daily.IsChecked = false;
+            }
+        }
+
+        /// <summary>
+        /// Keeps Settings.autodefrag in step with the ticked drives.
+        /// </summary>
+        private void autodefragItem_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            CheckedListItem<Item> item = (CheckedListItem<Item>)sender;
+            if (item.IsChecked)
+            {
+                Settings.Instance.autodefrag.Add(item.Item.Name);
+            }
+            else
+            {
+                Settings.Instance.autodefrag.Remove(item.Item.Name);
             }
         }
 

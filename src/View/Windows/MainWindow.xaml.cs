@@ -1,8 +1,8 @@
+using JetDrive.Defragmentation;
 using JetDrive.Model;
 using JetDrive.View.Controls.Titlebar;
 using JetDrive.View.Views;
 using JetDrive.View.Windows;
-using JetDrive.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -20,7 +20,6 @@ using AbRegistration;
 using JetDrive.Helper;
 using ConfigurationManager = System.Configuration.ConfigurationManager;
 using System.Collections;
-using JetDrive.View.Controls.DriveUsageBar;
 using AbApi.Models;
 using AbCommons.Models;
 using AbDefault;
@@ -144,8 +143,8 @@ namespace JetDrive.View.Windows
 
                 BuyFormViewer bfv = new BuyFormViewer(true);
                 bfv.Visibility = Visibility.Visible;
-                bfv.trialovertxt.Text = L.g("Buy_InfoText");
-                bfv.trialovertxt.Text += " " + Settings.Instance.daysLeft + " " + L.g("daysleft");
+                bfv.trialovertxt.Text = Localizer.Translate("Buy_InfoText");
+                bfv.trialovertxt.Text += " " + Settings.Instance.daysLeft + " " + Localizer.Translate("daysleft");
 
                 // Runs on a background thread because it polls with Sleep until the reminder has
                 // appeared, any running defrag has reached "started", and the reminder is closed
@@ -314,13 +313,14 @@ namespace JetDrive.View.Windows
             show(MainView);
 
             var appinformations = App.GetAppInformation();
+            // Read here on the UI thread: the thread pool may not touch the control.
+            bool mainViewVisible = MainView != null && MainView.Visibility == Visibility.Visible;
 
             // The service check runs on the thread pool so startup is not held up. A failed call
             // is only logged.
             ThreadPool.QueueUserWorkItem(delegate
             {
-                // Visibility is read off the UI thread here.
-                if (MainView != null && MainView.Visibility == Visibility.Visible)
+                if (mainViewVisible)
                 {
                     var apiCall = new AbApiCall(Log.Instance, false);
                     apiCall.Settings = new JetDriveRequestSetting(AbApiDefault.DefaultRequestSettings(
@@ -437,8 +437,8 @@ namespace JetDrive.View.Windows
 
                     if (workOnNext.isRegistryDefrag)
                     {
-                        DefragView.lbldefrag.Content = L.g("defragmenting") + " Registry";
-                        DefragView.lblStatus.Content = L.g("analyze");
+                        DefragView.lbldefrag.Content = Localizer.Translate("defragmenting") + " Registry";
+                        DefragView.lblStatus.Content = Localizer.Translate("analyze");
 
                         lock (DefragView.defragginlock)
                         {
@@ -451,8 +451,8 @@ namespace JetDrive.View.Windows
                     {
                         if (hddobj != null)
                         {
-                            DefragView.lbldefrag.Content = L.g("defragmenting") + " " + hddobj.di.RootDirectory;
-                            DefragView.lblStatus.Content = L.g("analyze");
+                            DefragView.lbldefrag.Content = Localizer.Translate("defragmenting") + " " + hddobj.Drive.RootDirectory;
+                            DefragView.lblStatus.Content = Localizer.Translate("analyze");
 
                             lock (DefragView.defragginlock)
                             {
@@ -569,7 +569,7 @@ namespace JetDrive.View.Windows
         {
             switch (code)
             {
-                case DefragCoreInterface.DefragActionCode.DEFRAGACTION_ANALYZE_STARTED:
+                case DefragCoreInterface.DefragActionCode.AnalyzeStart:
                     if (currentStatus == Status.canceling_defrag)
                     {
                         stopDefragging();
@@ -580,15 +580,15 @@ namespace JetDrive.View.Windows
                     }
                     break;
 
-                case DefragCoreInterface.DefragActionCode.DEFRAGACTION_ANALYZE_STOPPED:
+                case DefragCoreInterface.DefragActionCode.DriveAnalyzeEnd:
                     break;
 
-                case DefragCoreInterface.DefragActionCode.DEFRAGACTION_DEFRAG_STARTED:
+                case DefragCoreInterface.DefragActionCode.DefragStart:
                     break;
 
                 // A normal stop continues with the queue. A stop during a cancel ends the run and
                 // closes the window if a close is pending.
-                case DefragCoreInterface.DefragActionCode.DEFRAGACTION_DEFRAG_STOPPED:
+                case DefragCoreInterface.DefragActionCode.DefragStop:
                     if (currentStatus != Status.canceling_defrag)
                     {
                         if (needToUseDispatcher())
@@ -700,7 +700,7 @@ namespace JetDrive.View.Windows
             {
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    MessageDialog md = new MessageDialog(L.g("defragFinished"), MessageDialog.ButtonType.ok, true) { Visibility = Visibility.Visible ,
+                    MessageDialog md = new MessageDialog(Localizer.Translate("defragFinished"), MessageDialog.ButtonType.ok, true) { Visibility = Visibility.Visible ,
                         Topmost = true};
                     md._okClicked += new RoutedEventHandler(delegate (object sender, RoutedEventArgs e){
                         if (needToUseDispatcher())
