@@ -202,7 +202,8 @@ namespace JetDriveDefrag.DefragCore {
         }
 
         /// <summary>
-        /// Each handler on its own, so that one that fails keeps none of the others from the code.
+        /// Calls each handler on its own, so that one that fails doesn't keep the code from the
+        /// others (MainWindow goes on with its queue on DefragStop).
         /// </summary>
         private void raiseAction(DefragActionCode code) {
             DefragAction handlers = defragAction;
