@@ -3,8 +3,8 @@ using System.Windows.Controls;
 namespace JetDrive.View.Controls.Titlebar
 {
     /// <summary>
-    /// The window's buttons. MainWindow wires Close and Settings; Minimize and Maximize run the
-    /// shared commands.
+    /// The window's buttons. MainWindow wires Close, Settings and Minimize; Maximize runs the
+    /// shared command.
     /// </summary>
     public partial class TitleBar2 : UserControl
     {
