@@ -97,8 +97,8 @@ namespace JetDrive.Model {
         }
 
         /// <summary>
-        /// Reads the main settings file. If it is absent, Settings.xml in local app data is read
-        /// and saved straight to the main path. Returns null when neither file exists.
+        /// Reads the main settings file. If it is absent, Settings.xml in local app data is written
+        /// to the main path and read from there. Returns null when neither file exists.
         /// </summary>
         private static Settings Load() {
             string jsonFilepath = ApplicationHelper.GetApplicationJsonSettingsPath(App.GetAppInformation());
@@ -133,13 +133,17 @@ namespace JetDrive.Model {
             } else {
                 string pathToBackup = Path.Combine(ApplicationHelper.GetApplicationLocalAppDataPath(App.GetAppInformation()), "Settings.xml");
                 if (System.IO.File.Exists(pathToBackup)) {
-                    // Assigned to _settings rather than a local because Save works on _settings.
-                    _settings = SerializationHelper.XmlDeserializeFromFile<Settings>(pathToBackup);
-                    if (_settings != null) {
-                        _settings.Save();
+                    Settings backup = SerializationHelper.XmlDeserializeFromFile<Settings>(pathToBackup);
+                    if (backup != null) {
+                        // Written with its sets as they are and read back, which fills the
+                        // dictionaries that Save writes the sets from.
+                        SerializationHelper.XmlSerializeToFile(backup, jsonFilepath);
+                        if (System.IO.File.Exists(jsonFilepath)) {
+                            return Load();
+                        }
                     }
 
-                    return _settings;
+                    return backup;
                 }
             }
 

@@ -7,16 +7,14 @@ namespace JetDrive.View.Commands
     public class MinimizeApplicationCommand : ICommand
     {
         /// <summary>
-        /// After minimizing, CanExecuteChanged is raised so bound controls ask CanExecute again and
-        /// disable while the window is minimized.
+        /// After minimizing, bound controls are told to ask CanExecute again and disable while the
+        /// window is minimized. CanExecuteChanged rides on CommandManager.RequerySuggested, so they
+        /// ask again, and enable, once the restored window gets focus or input.
         /// </summary>
         public void Execute(object parameter)
         {
             Application.Current.MainWindow.WindowState = WindowState.Minimized;
-            if (this.CanExecuteChanged != null)
-            {
-                this.CanExecuteChanged(this, EventArgs.Empty);
-            }
+            CommandManager.InvalidateRequerySuggested();
         }
 
         public bool CanExecute(object parameter)
@@ -25,6 +23,10 @@ namespace JetDrive.View.Commands
             return Application.Current.MainWindow.WindowState != WindowState.Minimized;
         }
 
-        public event EventHandler CanExecuteChanged;
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
     }
 }

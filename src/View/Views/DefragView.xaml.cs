@@ -430,6 +430,8 @@ namespace JetDrive.View.Views
                     timeCB = null;
                 }
                 timeCB = PrintTime; // the function which is called
+                // The runtime of this run counts from zero.
+                timecount = 0;
                 // The first tick is immediate (due time 0), then one tick every 1000 ms.
                 runtimer = new Timer(timeCB, "", 0, 1000);     // timer
 
@@ -1053,11 +1055,10 @@ namespace JetDrive.View.Views
                 }
                 try
                 {
-                    // A result of 0 ends at once. The finally block below then runs
-                    // registryDefragFinished again.
+                    // A result of 0 ends at once. The finally block below runs
+                    // registryDefragFinished.
                     if (AbHiveManager.GetNeedForDefragging() == 0)
                     {
-                        registryDefragFinished();
                         return;
                     }
 
@@ -1073,7 +1074,6 @@ namespace JetDrive.View.Views
                     {
                         if (stopdefragging)
                         {
-                            registryDefragFinished();
                             return;
                         }
                         int percent = 0;

@@ -106,208 +106,217 @@ namespace JetDrive.View.Views
             Thread t = new Thread(new ThreadStart(() =>
             {
                 Monitor.Enter(refreshdrivelock);
-
-                if (needToUseDispatcher())
+                try
                 {
-                    Dispatcher.Invoke(new Action(() => { lbx1.IsEnabled = false; }));
-                }
-                else
-                {
-                    lbx1.IsEnabled = false;
-                }
-                HddCheck.HddType ht = new HddCheck.HddType();
-
-
-                List<Hdd> hdds = ht.getDrives(false);
-
-                Dictionary<int, DriveObject> drives = df.FetchVolumes();
-
-                JetDrive.View.Controls.Titlebar.CheckListEntry registry = null;
-
-                if (needToUseDispatcher())
-                {
-                    Dispatcher.Invoke(new Action(() => { lbx1.Items.Clear(); }));
-                }
-                else
-                {
-                    lbx1.Items.Clear();
-                }
-
-                // A volume is matched to a drive when the drive name equals the volume letter plus
-                // a backslash, e.g. "C:" + "\\" = "C:\\". CD, network and RAM drives never get an
-                // entry.
-                foreach (var dobj in drives.Values)
-                {
-                    for (int i = 0; i < hdds.Count; i++)
+                    if (needToUseDispatcher())
                     {
-                        try
+                        Dispatcher.Invoke(new Action(() => { lbx1.IsEnabled = false; }));
+                    }
+                    else
+                    {
+                        lbx1.IsEnabled = false;
+                    }
+                    HddCheck.HddType ht = new HddCheck.HddType();
+
+
+                    List<Hdd> hdds = ht.getDrives(false);
+
+                    Dictionary<int, DriveObject> drives = df.FetchVolumes();
+
+                    JetDrive.View.Controls.Titlebar.CheckListEntry registry = null;
+
+                    if (needToUseDispatcher())
+                    {
+                        Dispatcher.Invoke(new Action(() => { lbx1.Items.Clear(); }));
+                    }
+                    else
+                    {
+                        lbx1.Items.Clear();
+                    }
+
+                    // A volume is matched to a drive when the drive name equals the volume letter plus
+                    // a backslash, e.g. "C:" + "\\" = "C:\\". CD, network and RAM drives never get an
+                    // entry.
+                    foreach (var dobj in drives.Values)
+                    {
+                        for (int i = 0; i < hdds.Count; i++)
                         {
-                            if (hdds[i].volumeName != null
-                                && hdds[i].Drive != null
-                                && hdds[i].Drive.DriveType != DriveType.CDRom
-                                && hdds[i].Drive.DriveType != DriveType.Network
-                                && hdds[i].Drive.DriveType != DriveType.Ram
-                                && hdds[i].Drive.Name != null
-                                && dobj != null
-                                && dobj.driveLetter != null
-                                && hdds[i].Drive.Name.Equals(dobj.driveLetter + "\\"))
+                            try
                             {
-                                // Invoke blocks until the lambda has run, so hdds[i] still refers
-                                // to the matched drive. The break below then stops after one entry
-                                // per volume.
-                                Dispatcher.Invoke(new Action(() =>
+                                if (hdds[i].volumeName != null
+                                    && hdds[i].Drive != null
+                                    && hdds[i].Drive.DriveType != DriveType.CDRom
+                                    && hdds[i].Drive.DriveType != DriveType.Network
+                                    && hdds[i].Drive.DriveType != DriveType.Ram
+                                    && hdds[i].Drive.Name != null
+                                    && dobj != null
+                                    && dobj.driveLetter != null
+                                    && hdds[i].Drive.Name.Equals(dobj.driveLetter + "\\"))
                                 {
-                                    try
+                                    // Invoke blocks until the lambda has run, so hdds[i] still refers
+                                    // to the matched drive. The break below then stops after one entry
+                                    // per volume.
+                                    Dispatcher.Invoke(new Action(() =>
                                     {
-                                        DriveObjectHdd dobjh = new DriveObjectHdd();
-                                        dobjh.determinedType = hdds[i].determinedType;
-                                        dobjh.Drive = hdds[i].Drive;
-                                        dobjh.fileType = hdds[i].fileType;
-                                        dobjh.serialNumber = hdds[i].serialNumber;
-                                        dobjh.volumeName = dobj.volumeName;
-                                        dobjh.driveObject = dobj;
-                                        dobjh.parentOf = hdds[i].parentOf;
-                                        dobjh.seek = hdds[i].seek;
-                                        dobjh.rotation = hdds[i].rotation;
-
-                                        JetDrive.View.Controls.Titlebar.CheckListEntry item = null;
-
-                                        if (dobjh.Drive.Name.ToLower().Equals(windrive))
+                                        try
                                         {
-                                            // The system drive gets this extra registry entry
-                                            // alongside its normal entry. It is only kept here and
-                                            // added after the loop.
-                                            registry = new View.Controls.Titlebar.CheckListEntry(
-                                            dobjh,
-                                            true,
-                                            true,
-                                            (Brush)FindResource("ButtonColor"),
-                                            Brushes.White,
-                                            true
-                                            );
+                                            DriveObjectHdd dobjh = new DriveObjectHdd();
+                                            dobjh.determinedType = hdds[i].determinedType;
+                                            dobjh.Drive = hdds[i].Drive;
+                                            dobjh.fileType = hdds[i].fileType;
+                                            dobjh.serialNumber = hdds[i].serialNumber;
+                                            dobjh.volumeName = dobj.volumeName;
+                                            dobjh.driveObject = dobj;
+                                            dobjh.parentOf = hdds[i].parentOf;
+                                            dobjh.seek = hdds[i].seek;
+                                            dobjh.rotation = hdds[i].rotation;
 
-                                            registry.Visibility = Visibility.Visible;
-                                            registry.Enabled = true;
-                                            registry.Width = lbx1.ActualWidth - 20;
-                                            registry.checkedField = true;
-                                            registry.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.defragRegistry");
-                                            registry.clicked += (obj, hddx) => { refreshDriveStatusGraphicValues(); };
+                                            JetDrive.View.Controls.Titlebar.CheckListEntry item = null;
+
+                                            if (dobjh.Drive.Name.ToLower().Equals(windrive))
+                                            {
+                                                // The system drive gets this extra registry entry
+                                                // alongside its normal entry. It is only kept here and
+                                                // added after the loop.
+                                                registry = new View.Controls.Titlebar.CheckListEntry(
+                                                dobjh,
+                                                true,
+                                                true,
+                                                (Brush)FindResource("ButtonColor"),
+                                                Brushes.White,
+                                                true
+                                                );
+
+                                                registry.Visibility = Visibility.Visible;
+                                                registry.Enabled = true;
+                                                registry.Width = lbx1.ActualWidth - 20;
+                                                registry.checkedField = true;
+                                                registry.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.defragRegistry");
+                                                registry.clicked += (obj, hddx) => { refreshDriveStatusGraphicValues(); };
+                                            }
+
+                                            // If this constructor throws, its error is logged and item
+                                            // stays null. The Width assignment below then throws into
+                                            // the outer catch, and this volume gets no entry.
+                                            try 
+                                            { 
+                                                item = new View.Controls.Titlebar.CheckListEntry(
+                                                                                dobjh,
+                                                                                true,
+                                                                                true,
+                                                                                (Brush)FindResource("ButtonColor"),
+                                                                                Brushes.White,
+                                                                                false
+                                                                                );
+
+                                                if(dobjh.Drive.DriveType == DriveType.Removable)
+                                                {
+                                                    item.Enabled = true;
+                                                    item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdusb");
+                                                }
+
+
+                                                // SSDs start unchecked. Hard disks and drives of
+                                                // unsure type start checked, so they are selected for
+                                                // defragmentation by default.
+                                                if (dobjh.determinedType == Hdd.HddDeterminedType.SSD)
+                                                {
+                                                    item.Enabled = true;
+                                                    item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdnodefrag");
+                                                }
+                                                else if (dobjh.determinedType == Hdd.HddDeterminedType.NON_SSD) 
+                                                {
+                                                    item.Enabled = true;
+                                                    item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.normalhdd");
+                                                    item.checkedField = true;
+                                                }
+                                                else if (dobjh.determinedType == Hdd.HddDeterminedType.UNSURE) 
+                                                {
+                                                    item.Enabled = true;
+                                                    item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdusb");
+                                                    item.checkedField = true;
+                                                }
+                                                else
+                                                {
+                                                    item.Enabled = true;
+                                                    item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdusb");
+                                                }
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                Log.Instance.Error("Error happened when trying to refresh drives:", ex);
+                                            }
+
+                                            item.Width = lbx1.ActualWidth - 20;
+
+                                            item.clicked += (obj, hddx) => { refreshDriveStatusGraphicValues(); };
+                                            item.Visibility = Visibility.Visible;
+
+                                            lbx1.Items.Add(item);
                                         }
-
-                                        // If this constructor throws, item stays null. The Width
-                                        // assignment below then throws into the outer catch, which
-                                        // logs it, and this volume gets no entry.
-                                        try 
-                                        { 
-                                            item = new View.Controls.Titlebar.CheckListEntry(
-                                                                            dobjh,
-                                                                            true,
-                                                                            true,
-                                                                            (Brush)FindResource("ButtonColor"),
-                                                                            Brushes.White,
-                                                                            false
-                                                                            );
-
-                                            if(dobjh.Drive.DriveType == DriveType.Removable)
-                                            {
-                                                item.Enabled = true;
-                                                item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdusb");
-                                            }
-
-
-                                            // SSDs start unchecked. Hard disks and drives of
-                                            // unsure type start checked, so they are selected for
-                                            // defragmentation by default.
-                                            if (dobjh.determinedType == Hdd.HddDeterminedType.SSD)
-                                            {
-                                                item.Enabled = true;
-                                                item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdnodefrag");
-                                            }
-                                            else if (dobjh.determinedType == Hdd.HddDeterminedType.NON_SSD) 
-                                            {
-                                                item.Enabled = true;
-                                                item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.normalhdd");
-                                                item.checkedField = true;
-                                            }
-                                            else if (dobjh.determinedType == Hdd.HddDeterminedType.UNSURE) 
-                                            {
-                                                item.Enabled = true;
-                                                item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdusb");
-                                                item.checkedField = true;
-                                            }
-                                            else
-                                            {
-                                                item.Enabled = true;
-                                                item.lblDescription.SetResourceReference(ContentControl.ContentProperty, "JetDrive.ssdusb");
-                                            }
-                                        }
-                                        catch (Exception ex)
+                                        catch(Exception ex)
                                         {
+                                            Log.Instance.Error("Error happened when trying to refresh drives:", ex);
                                         }
-
-                                        item.Width = lbx1.ActualWidth - 20;
-
-                                        item.clicked += (obj, hddx) => { refreshDriveStatusGraphicValues(); };
-                                        item.Visibility = Visibility.Visible;
-
-                                        lbx1.Items.Add(item);
-                                    }
-                                    catch(Exception ex)
-                                    {
-                                        Log.Instance.Error("Error happened when trying to refresh drives:", ex);
-                                    }
-                                }));
-                                break;
+                                    }));
+                                    break;
+                                }
+                            }
+                            catch(Exception ex)
+                            {
+                                Log.Instance.Error("Error happened when trying to refresh drives:", ex);
                             }
                         }
-                        catch(Exception ex)
-                        {
-                            Log.Instance.Error("Error happened when trying to refresh drives:", ex);
-                        }
                     }
-                }
                 
 
-                // Added after every drive entry so the registry option appears at the end of the
-                // list.
-                Dispatcher.Invoke(new Action(() =>
+                    // Added after every drive entry so the registry option appears at the end of the
+                    // list.
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        if (registry != null) 
+                        {
+                            lbx1.Items.Add(registry);
+                        }
+                    }));
+
+                    #region Animation ...
+                    Dispatcher.Invoke(new Action(() =>
+                    {
+                        this.circleLoader.hide();
+
+                        setStatus(Localizer.Translate("rdy"));
+
+                        // Clears the "rdy" status after 3 seconds. Errors from Invoke, for example
+                        // once the dispatcher has shut down, are ignored.
+                        new Thread(new ThreadStart(() =>
+                        {
+                            Thread.Sleep(3000);
+                            try { Dispatcher.Invoke(new Action(() => { setStatus(""); })); } catch (Exception exx) {}
+                        })).Start();
+
+                        // The fade-in storyboard runs only while both parts are still fully
+                        // transparent, so only the first reveal animates.
+                        if (HddView.Opacity == 0 && lbx1.Opacity == 0)
+                        {
+                            Storyboard sb = (Storyboard)TryFindResource("sb");
+                            sb.Begin();
+                        }
+
+                        DefragButton.IsEnabled = true;
+                        lbx1.IsEnabled = true;
+                        refreshDriveStatusGraphicValues();
+                    }));
+                    #endregion
+                }
+                catch (Exception ex)
                 {
-                    if (registry != null) 
-                    {
-                        lbx1.Items.Add(registry);
-                    }
-                }));
-
-                #region Animation ...
-                Dispatcher.Invoke(new Action(() =>
+                    Log.Instance.Error("Error happened when trying to refresh drives:", ex);
+                }
+                finally
                 {
-                    this.circleLoader.hide();
-
-                    setStatus(Localizer.Translate("rdy"));
-
-                    // Clears the "rdy" status after 3 seconds. Errors from Invoke, for example
-                    // once the dispatcher has shut down, are ignored.
-                    new Thread(new ThreadStart(() =>
-                    {
-                        Thread.Sleep(3000);
-                        try { Dispatcher.Invoke(new Action(() => { setStatus(""); })); } catch (Exception exx) {}
-                    })).Start();
-
-                    // The fade-in storyboard runs only while both parts are still fully
-                    // transparent, so only the first reveal animates.
-                    if (HddView.Opacity == 0 && lbx1.Opacity == 0)
-                    {
-                        Storyboard sb = (Storyboard)TryFindResource("sb");
-                        sb.Begin();
-                    }
-
-                    DefragButton.IsEnabled = true;
-                    lbx1.IsEnabled = true;
-                    refreshDriveStatusGraphicValues();
-                }));
-                #endregion
-
-                Monitor.Exit(refreshdrivelock);
+                    Monitor.Exit(refreshdrivelock);
+                }
             }));
             t.Start();
         }
@@ -380,6 +389,8 @@ namespace JetDrive.View.Views
                 // TB. Example: 2,199,023,255,552 bytes gives 2048 GB, which gives 2 TB.
                 free = free / 1024 / 1024 / 1024;
                 full = full / 1024 / 1024 / 1024;
+                // Taken while both are still in GB.
+                int percent = (int)Math.Round((full / (free + full)) * 100, 0);
 
                 if (free > 1000)
                 {
@@ -392,8 +403,6 @@ namespace JetDrive.View.Views
                     full = full / 1024;
                     sz2 = "TB";
                 }
-
-                int percent = (int)Math.Round((full / (free + full)) * 100, 0);
 
                 full = Math.Round(full, 0);
                 free = Math.Round(free, 0);

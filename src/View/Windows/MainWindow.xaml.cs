@@ -73,8 +73,8 @@ namespace JetDrive.View.Windows
         JetDriveDefrag.DefragCore.DefragCoreInterface dci;
 
         /// <summary>
-        /// Guards against subscribing the status handlers twice. defragComplete unsubscribes them
-        /// and resets this flag, so each run subscribes exactly once.
+        /// Guards against subscribing the registry status handler twice. defragComplete unsubscribes
+        /// the handlers and resets this flag, so each run subscribes exactly once.
         /// </summary>
         bool dfActionadded = false;
 
@@ -465,17 +465,18 @@ namespace JetDrive.View.Windows
                         }
                     }
 
-                    // Subscription happens after the first start, and dci may still be null at
-                    // that point (registry first). In that case no drive action handler is
-                    // attached for the rest of the run.
+                    // Subscription happens after the first start. dci is still null when the
+                    // registry comes first, so the drive action handler is attached on each
+                    // start, removed first so that it is attached once.
                     if (dfActionadded == false)
                     {
                         DefragView.registryDefragStatus += DefragView_registryDefragStatus;
-                        if (dci != null)
-                        {
-                            dci.defragAction += new DefragCoreInterface.DefragAction(defragAction);
-                        }
                         dfActionadded = true;
+                    }
+                    if (dci != null)
+                    {
+                        dci.defragAction -= new DefragCoreInterface.DefragAction(defragAction);
+                        dci.defragAction += new DefragCoreInterface.DefragAction(defragAction);
                     }
                 }
                 else
@@ -504,6 +505,12 @@ namespace JetDrive.View.Windows
             catch(Exception e)
             {
                 AbLog.Log.Instance.Error(e);
+                // A start that failed ends the run, so the window is idle again.
+                lock (DefragView.defragginlock)
+                {
+                    DefragView.defragging = false;
+                }
+                defragComplete();
             }
         }
 
@@ -723,11 +730,12 @@ namespace JetDrive.View.Windows
         }
 
         /// <summary>
-        /// The position is saved at closing, and Loaded restores it.
+        /// The position is saved at closing, and Loaded restores it. A minimized window saves the
+        /// position it is restored to.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            Settings.Instance.lastWindowPos = new Point(Left, Top);
+            Settings.Instance.lastWindowPos = WindowState == WindowState.Minimized ? RestoreBounds.TopLeft : new Point(Left, Top);
         }
 
         /// <summary>
