@@ -49,7 +49,7 @@ namespace JetDrive.View.Views
         private DriveObjectHdd currentDrive = null;
         private bool clustermapWasGenerated = false;
         /// <summary>
-        /// Set by candelDefrag and read by every callback, loop and worker thread, so that all
+        /// Set by cancelDefrag and read by every callback, loop and worker thread, so that all
         /// drawing and status updates stop once a cancel is requested.
         /// </summary>
         private bool stopdefragging = false;
@@ -198,7 +198,7 @@ namespace JetDrive.View.Views
             try
             {
                 if (clusters == null || clusters.Count == 0) return;
-                // Either index may be -1 from GetClusterIndexFromPositionPrecent. In that case, or
+                // Either index may be -1 from GetClusterIndexFromPositionPercent. In that case, or
                 // when the end is past the last cell, the whole range is skipped and not clipped.
                 if (indexstart >= 0 && indexsend < clusters.Count)
                 {
@@ -267,8 +267,8 @@ namespace JetDrive.View.Views
                     if (clusterMaps[i].Size == 0 && clusterMaps[i].Lcn == 0)
                         continue;                    
 
-                    int indexstart = GetClusterIndexFromPositionPrecent(clusterMaps[i].Lcn);
-                    int indexsend = GetClusterIndexFromPositionPrecent(clusterMaps[i].Lcn + clusterMaps[i].Size);
+                    int indexstart = GetClusterIndexFromPositionPercent(clusterMaps[i].Lcn);
+                    int indexsend = GetClusterIndexFromPositionPercent(clusterMaps[i].Lcn + clusterMaps[i].Size);
                     var color = getClusterColor(clusterMaps[i]);
 
                     // first paint it black which was a blinking effect
@@ -596,8 +596,8 @@ namespace JetDrive.View.Views
                 // just past the range.
                 var endnlcn = startnlcn + (ulong)l[cX].ClusterCount;
 
-                int indexstart = GetClusterIndexFromPositionPrecent(startnlcn);
-                int indexend = GetClusterIndexFromPositionPrecent(endnlcn);
+                int indexstart = GetClusterIndexFromPositionPercent(startnlcn);
+                int indexend = GetClusterIndexFromPositionPercent(endnlcn);
 
                 Dispatcher.Invoke(new Action(() =>
                 {
@@ -680,8 +680,8 @@ namespace JetDrive.View.Views
 
                             addedcluster = nextVcn;
 
-                            var startClusterIndex = GetClusterIndexFromPositionPrecent(startLcn);
-                            var endClusterIndex = GetClusterIndexFromPositionPrecent(clusterSizeInVol);
+                            var startClusterIndex = GetClusterIndexFromPositionPercent(startLcn);
+                            var endClusterIndex = GetClusterIndexFromPositionPercent(clusterSizeInVol);
 
                             this.Dispatcher.Invoke(new Action(() =>
                             {
@@ -733,7 +733,7 @@ namespace JetDrive.View.Views
         /// returns -1. With volumeSize 1000, 1204 cells and val 500: 0.5*1203 = 601.5, which
         /// Math.Round takes to the even 602.
         /// </summary>
-        private int GetClusterIndexFromPositionPrecent(double val)
+        private int GetClusterIndexFromPositionPercent(double val)
         {
             val = val / (currentDrive.driveObject.volumeSize);
             if ((val < 0) || (val > 1)) return -1;
@@ -926,7 +926,7 @@ namespace JetDrive.View.Views
         /// The stop flag is set before the core is told to stop, so callbacks arriving during
         /// shutdown already skip their drawing.
         /// </summary>
-        public void candelDefrag(DriveObjectHdd hdd)
+        public void cancelDefrag(DriveObjectHdd hdd)
         {
             stopdefragging = true;
 

@@ -393,7 +393,7 @@ namespace JetDrive.View.Windows
             currentStatus = Status.canceling_defrag;
             Dispatcher.Invoke((Action)delegate
             {
-                DefragView.candelDefrag(currentHddToDefrag);
+                DefragView.cancelDefrag(currentHddToDefrag);
             });
         }
 
