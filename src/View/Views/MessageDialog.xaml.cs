@@ -65,7 +65,7 @@ namespace JetDrive.View.Views
 
         /// <summary>
         /// On an STA thread, it waits until every object in the list is non-null and then runs the
-        /// action through the dispatcher. The flag isnull is true when none are null.
+        /// action through the dispatcher.
         /// </summary>
         private void waitforui(List<object> objects, Action a)
         {
@@ -73,18 +73,18 @@ namespace JetDrive.View.Views
 
                 while (true)
                 {
-                    bool isnull = true;
+                    bool allSet = true;
 
                     for (int i = 0; i < objects.Count; i++)
                     {
                         if (objects[i] == null)
                         {
-                            isnull = false;
+                            allSet = false;
                             break;
                         }
                     }
 
-                    if (isnull)
+                    if (allSet)
                     {
                         break;
                     }
