@@ -7,7 +7,7 @@ namespace JetDrive.Helper {
     public static class CommandHelper {
         public static readonly CloseApplicationCommand CloseApplication = new CloseApplicationCommand();
         public static readonly ShowApplicationCommand ShowApplication = new ShowApplicationCommand();
-        public static readonly MinimizeApplicationCommand MinimzeApplication = new MinimizeApplicationCommand();
+        public static readonly MinimizeApplicationCommand MinimizeApplication = new MinimizeApplicationCommand();
         public static readonly ToggleApplicationSizeCommand ToggleApplication = new ToggleApplicationSizeCommand();
         public static readonly ShowSettingsScreenCommand ShowSettingsScreen = new ShowSettingsScreenCommand();
     }
