@@ -67,7 +67,7 @@ namespace JetDrive.Helper {
         /// <summary>
         /// Starts rest.exe from the application folder and returns at once without waiting for it.
         /// </summary>
-        public static void shutdown3() {
+        public static void shutdownByRestExe() {
             ProcessStartInfo startInfo = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + "\\rest.exe");
             startInfo.CreateNoWindow = false;
             startInfo.UseShellExecute = false;
@@ -79,7 +79,7 @@ namespace JetDrive.Helper {
         /// Invokes Win32_OperatingSystem.Shutdown through WMI with privileges enabled. Errors are
         /// logged, not thrown.
         /// </summary>
-        public static void shutdown2() {
+        public static void shutdownByWmi() {
             try {
                 ManagementPath defaultManagementPath = ManagementPath.DefaultPath;
                 ConnectionOptions connectionOptions = new ConnectionOptions();

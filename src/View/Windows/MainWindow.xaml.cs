@@ -497,7 +497,7 @@ namespace JetDrive.View.Windows
                     if (Settings.Instance.shutdownafterfinished)
                     {
                         // Both shutdown paths are called one after the other.
-                        ShutdownTool.shutdown2();
+                        ShutdownTool.shutdownByWmi();
                         ShutdownTool.shutdown();
                     }
                 }
