@@ -212,8 +212,7 @@ namespace JetDrive.View.Views
                             }
                             else
                             {
-                                var i1 = GetColorRelevance(clusters[i].Background);
-                                if (GetColorRelevance(color) >= i1) clusters[i].Background = color;
+                                if (GetColorRelevance(color) >= GetColorRelevance(clusters[i].Background)) clusters[i].Background = color;
                             }
                     }
                 }
@@ -800,7 +799,7 @@ namespace JetDrive.View.Views
             {
                 if (curcount != -1 && maxcount != -1)
                 {
-                    progressBar.setPercent((int)(((double)curcount / (double)maxcount) * 100));
+                    progressBar.setPercent((int)(((double)curcount / maxcount) * 100));
                 }
                 else if (text.Equals(""))
                 {
@@ -1081,7 +1080,7 @@ namespace JetDrive.View.Views
                         {
                             // For 4 hives, the steps are 0, 25, 50 and 75. The finally block sets
                             // 100 at the end. With no hives the loop does not run.
-                            percent = (int)((((double)i) / ((double)hives.Count)) * 100);
+                            percent = (int)(((double)i / hives.Count) * 100);
                         }
                         catch (Exception e) { }
                         Dispatcher.Invoke(new Action(() =>
