@@ -113,9 +113,6 @@ namespace JetDrive.View.Windows
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            string assemblyversion =
-            App.GetAppInformation().Version.Trim().Replace('.', ',');
-
             // A zero coordinate is taken as "no saved position", so a window saved exactly at X or
             // Y = 0 is centred again on the next start.
             if (Settings.Instance.lastWindowPos.X == 0 || Settings.Instance.lastWindowPos.Y == 0)
@@ -246,7 +243,6 @@ namespace JetDrive.View.Windows
 
                             if (chk.checkedField)
                             {
-                                DriveObjectHdd hddobj = chk.hddObject;
                                 defragList.Enqueue(chk);
                                 hddcheckbox = true;
 
